@@ -133,6 +133,9 @@ namespace LeadScraperDesktop
                 Padding = new Padding(20, 12, 20, 10),
                 BackColor = colorBg
             };
+            // Added first, so the panel is docked to the form's width before the badge is anchored
+            // to its right edge.
+            this.Controls.Add(pnlHeader);
             
             Label lblTitle = new Label
             {
@@ -166,8 +169,6 @@ namespace LeadScraperDesktop
                 Anchor = AnchorStyles.Top | AnchorStyles.Right
             };
             pnlHeader.Controls.Add(lblEngineBadge);
-            
-            this.Controls.Add(pnlHeader);
 
             // 2. Dashboard Connection panel
             Panel pnlConn = CreateCardPanel(18, 75, 825, 75);
@@ -758,8 +759,9 @@ namespace LeadScraperDesktop
             // inside the same flat braces, because [^}]* cannot cross a closing brace. For example
             // {"sessionId":"my_personal","status":"ready"} yields "ready", but a status placed
             // before the sessionId, or after a nested object, is not found and the session shows
-            // as disconnected.
-            string pattern = "\"sessionId\"\\s*:\\s*\"" + Regex.Escape(session) + "\"[^}]*\"status\"\\s*:\\s*\"([^\"]+)\"";
+            // as disconnected. The match spans that session's whole flat entry, so its pushname
+            // and phone are read from it rather than from another session's.
+            string pattern = "[^{}]*\"sessionId\"\\s*:\\s*\"" + Regex.Escape(session) + "\"[^}]*\"status\"\\s*:\\s*\"([^\"]+)\"[^}]*";
             Match m = Regex.Match(json, pattern);
             if (m.Success)
             {
@@ -768,8 +770,8 @@ namespace LeadScraperDesktop
                 {
                     if (status == "ready")
                     {
-                        Match pushname = Regex.Match(json, "\"pushname\"\\s*:\\s*\"([^\"]+)\"");
-                        Match phone = Regex.Match(json, "\"phone\"\\s*:\\s*\"([^\"]+)\"");
+                        Match pushname = Regex.Match(m.Value, "\"pushname\"\\s*:\\s*\"([^\"]+)\"");
+                        Match phone = Regex.Match(m.Value, "\"phone\"\\s*:\\s*\"([^\"]+)\"");
                         string pn = pushname.Success ? pushname.Groups[1].Value : "User";
                         string ph = phone.Success ? phone.Groups[1].Value : "";
                         
@@ -1131,7 +1133,11 @@ namespace LeadScraperDesktop
 
         private void RestoreFromTray()
         {
+            // Mono raises Resize while it shows the window, still minimized, and MainForm_Resize
+            // would hide it again at once; it is not listened to meanwhile.
+            this.Resize -= MainForm_Resize;
             this.Show();
+            this.Resize += MainForm_Resize;
             // Show alone leaves a minimized window minimized, so the state is reset to Normal as
             // well.
             this.WindowState = FormWindowState.Normal;
