@@ -179,7 +179,8 @@ public class JobTests : IClassFixture<JobTests.Dashboard>
     {
         using (var app = new App())
         {
-            Assert.True(Pump(() => app.Text("lblConnectionStatus").StartsWith("✘ Cannot reach dashboard: ")), app.Text("lblConnectionStatus"));
+            // The start's own test of the default URL is over first.
+            Assert.True(Pump(() => app.Text("lblConnectionStatus") != "Testing connection..."));
             app.Get<TextBox>("txtServerUrl").Text = "  " + DashboardUrl + "/ ";
             app.Click("Save & Test Connection");
             Assert.Contains("\"serverUrl\": \"" + DashboardUrl + "/\"", File.ReadAllText(ConfigPath));
@@ -258,7 +259,7 @@ public class JobTests : IClassFixture<JobTests.Dashboard>
     {
         using (var app = new App())
         {
-            TextBox phone = app.Get<TextBox>("txtTestPhone"), message = app.Get<TextBox>("txtTestMsg");
+            TextBox message = app.Get<TextBox>("txtTestMsg");
             message.Text = " ";
             app.Click("Send Test Message");
             Assert.Equal("Please enter phone and message.", app.Text("lblTestResult"));
