@@ -675,8 +675,13 @@ namespace LeadScraperDesktop
             
             try
             {
-                Process k = Process.Start(new ProcessStartInfo() { FileName = "cmd.exe", Arguments = "/c taskkill /f /im node.exe", CreateNoWindow = true, UseShellExecute = false });
-                if (k != null) k.WaitForExit(1000);
+                // If Kill failed, this ends the engine this app started, with its child processes,
+                // and never another program's node.exe.
+                if (nodeProcess != null && !nodeProcess.HasExited)
+                {
+                    Process k = Process.Start(new ProcessStartInfo() { FileName = "cmd.exe", Arguments = "/c taskkill /f /t /pid " + nodeProcess.Id, CreateNoWindow = true, UseShellExecute = false });
+                    if (k != null) k.WaitForExit(1000);
+                }
             }
             catch { }
             
@@ -708,7 +713,7 @@ namespace LeadScraperDesktop
             
             if (online)
             {
-                lblEngineBadge.Text = "● ENGINE ONLINE (Port 3001)";
+                lblEngineBadge.Text = "● ENGINE ONLINE (Port " + currentPort + ")";
                 lblEngineBadge.ForeColor = colorGreen;
                 lblEngineBadge.BackColor = Color.FromArgb(20, 83, 45);
             }
@@ -751,7 +756,8 @@ namespace LeadScraperDesktop
 
         private void ProcessSessionStatus(string json)
         {
-            string session = txtSessionName.Text.Trim();
+            // This runs on a pool thread, so the box is read on the UI thread.
+            string session = ((string)this.Invoke((Func<string>)(() => txtSessionName.Text))).Trim();
             // An empty box falls back to the default session name used at startup.
             if (string.IsNullOrEmpty(session)) session = "my_personal";
             
@@ -792,9 +798,9 @@ namespace LeadScraperDesktop
                     {
                         lblSessionInfo.Text = "Waiting for QR scan on your phone...";
                         lblSessionInfo.ForeColor = Color.Gold;
-                        // This runs inside the UI-thread callback, once per poll, for as long as
-                        // the session waits for a scan.
-                        FetchQrCode(session);
+                        // This runs once per poll for as long as the session waits for a scan. The
+                        // request goes to the thread pool, so the window does not freeze meanwhile.
+                        ThreadPool.QueueUserWorkItem(state => FetchQrCode(session));
                     }
                     else if (status == "connecting")
                     {
@@ -846,14 +852,25 @@ namespace LeadScraperDesktop
                         if (b64 != lastRenderedQr)
                         {
                             byte[] bytes = Convert.FromBase64String(b64);
+                            Bitmap qr;
                             using (MemoryStream ms = new MemoryStream(bytes))
+                            using (Image source = Image.FromStream(ms))
                             {
                                 // GDI+ needs the source stream to stay open for as long as an
                                 // image loaded from it is in use. Copying into a new Bitmap lets
-                                // the MemoryStream be disposed at the end of the using block.
-                                picQrCode.Image = new Bitmap(Image.FromStream(ms));
+                                // the stream and the loaded image be disposed at the end of the
+                                // using block.
+                                qr = new Bitmap(source);
                             }
-                            lastRenderedQr = b64;
+                            // This runs on a pool thread, so the picture is swapped on the UI
+                            // thread, and the one it replaces is disposed.
+                            this.BeginInvoke((Action)(() =>
+                            {
+                                Image old = picQrCode.Image;
+                                picQrCode.Image = qr;
+                                if (old != null) old.Dispose();
+                                lastRenderedQr = b64;
+                            }));
                             AppendLog("QR Code updated. Scan with WhatsApp.", Color.Gold);
                         }
                     }
@@ -1127,7 +1144,7 @@ namespace LeadScraperDesktop
                 // Hiding removes the window from the taskbar. The tray icon is then the only way
                 // back, through a double-click or "Open Window".
                 this.Hide();
-                trayIcon.ShowBalloonTip(2000, "LeadScraper Active", "Running in background on port 3001. Double-click tray icon to open.", ToolTipIcon.Info);
+                trayIcon.ShowBalloonTip(2000, "LeadScraper Active", "Running in background on port " + currentPort + ". Double-click tray icon to open.", ToolTipIcon.Info);
             }
         }
 

@@ -234,6 +234,35 @@ public class JobTests : IClassFixture<JobTests.Dashboard>
             Assert.True(Pump(() => app.Text("lblSessionInfo") == "✔ Connected: Bob (+15550100002)"), app.Text("lblSessionInfo"));
             Assert.NotSame(qr, picture.Image);
         }
+
+        // An engine that is slow to hand out the QR code leaves the window responsive meanwhile.
+        var engine = new HttpListener();
+        engine.Prefixes.Add("http://localhost:3009/api/");
+        engine.Start();
+        ThreadPool.QueueUserWorkItem(_ =>
+        {
+            try
+            {
+                for (;;)
+                {
+                    HttpListenerContext call = engine.GetContext();
+                    if (call.Request.Url.AbsolutePath == "/api/sessions")
+                        using (var reply = new StreamWriter(call.Response.OutputStream)) reply.Write("[{\"sessionId\":\"my_personal\",\"status\":\"waiting_scan\"}]");
+                    else
+                        ThreadPool.QueueUserWorkItem(__ => { Thread.Sleep(1500); call.Response.Close(); });
+                }
+            }
+            catch (Exception) { }
+        });
+        using (var app = new App("{\"port\": 3009}"))
+        {
+            var watch = Stopwatch.StartNew();
+            long longest = 0;
+            Pump(() => { longest = Math.Max(longest, watch.ElapsedMilliseconds); watch.Restart(); return false; }, 8);
+            Assert.Equal("Waiting for QR scan on your phone...", app.Text("lblSessionInfo"));
+            Assert.True(longest < 1000, "The window froze for " + longest + " ms");
+        }
+        engine.Close();
     }
 
     [Fact]
