@@ -339,7 +339,7 @@ namespace LeadScraperDesktop
             btnStop.Click += (s, e) => { StopEngine(); };
             pnlRight.Controls.Add(btnStop);
             
-            Button btnRestart = CreateButton("Restart", colorMuted, Color.FromArgb(51, 65, 85));
+            Button btnRestart = CreateButton("Restart", colorMuted, colorBorder);
             btnRestart.Location = new Point(265, 40);
             btnRestart.Size = new Size(115, 30);
             btnRestart.Click += (s, e) => { RestartEngine(); };
@@ -432,7 +432,7 @@ namespace LeadScraperDesktop
             };
             pnlBottom.Controls.Add(lblLogsTitle);
             
-            Button btnClearLogs = CreateButton("Clear Logs", colorMuted, Color.FromArgb(51, 65, 85));
+            Button btnClearLogs = CreateButton("Clear Logs", colorMuted, colorBorder);
             btnClearLogs.Location = new Point(720, 6);
             btnClearLogs.Size = new Size(90, 24);
             btnClearLogs.Anchor = AnchorStyles.Top | AnchorStyles.Right;
